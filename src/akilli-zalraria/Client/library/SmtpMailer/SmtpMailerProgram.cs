@@ -117,7 +117,7 @@ namespace SmtpMailer
 				int port = -1;
 				if (!int.TryParse(arguments["port"], out port))
 				{
-					Console.WriteLine(string.Format("Port numarası bilgisi doğru formatta değil. Port: '{0}'", "port"));
+					Console.WriteLine(string.Format("Port numarası bilgisi doğru formatta değil. Port: '{0}'", arguments["port"]));
 					isValid = false;
 				}
 			}
