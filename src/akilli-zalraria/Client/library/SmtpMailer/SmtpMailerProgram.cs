@@ -227,7 +227,7 @@ namespace SmtpMailer
 					object attributeMatch = matchCollection[i];
 					if (attributeMatch != null)
 					{
-						Match urlMatch = Regex.Match(attributeMatch.ToString(), "(?<=(?:(href|src|background)=\")).*?(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+						Match urlMatch = Regex.Match(attributeMatch.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase))
 						{
 							string url = urlMatch.Groups["url"].Value;
@@ -253,7 +253,7 @@ namespace SmtpMailer
 					object attributeMatch2 = matchCollection2[j];
 					if (attributeMatch2 != null)
 					{
-						Match urlMatch2 = Regex.Match(attributeMatch2.ToString(), "(?<=(?:(href|src|background)=\")).*?(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+						Match urlMatch2 = Regex.Match(attributeMatch2.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 						if (urlMatch2 != null && urlMatch2.Success && urlMatch2.Groups.Count > 0 && urlMatch2.Groups["url"] != null && !Regex.IsMatch(urlMatch2.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase))
 						{
 							string text = urlMatch2.Groups["url"].Value;
