@@ -136,10 +136,13 @@ namespace SmtpMailer.Tests
 		}
 
 		[Theory]
-		[InlineData("h", 0)]
-		[InlineData("xe", 1)]
-		public void ConfirmAsksBeforeSending(string keys, int sent)
+		[InlineData("h", true, 0, 0)]
+		[InlineData("xe", true, 0, 1)]
+		[InlineData("ek", false, 1, 0)]
+		public void ConfirmAsksBeforeSending(string keys, bool serverRuns, int exitCode, int sent)
 		{
+			if (!serverRuns)
+				server.Stop();
 			string program = Path.Combine(AppContext.BaseDirectory, "CommandLineEmailSendingTool.dll");
 			string command = "dotnet " + program + " " + string.Join(" ", Mail("-subject=Onay", "-body=Merhaba", "-confirm"));
 			ProcessStartInfo start = new ProcessStartInfo("script", new[] { "-qec", command, "/dev/null" }) { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -149,7 +152,7 @@ namespace SmtpMailer.Tests
 				process.StandardInput.Flush();
 				string output = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
-				Assert.Equal(0, process.ExitCode);
+				Assert.Equal(exitCode, process.ExitCode);
 				Assert.Contains("Onaylıyor musunuz? (e/h)", output);
 			}
 			Assert.Equal(sent, server.ReceivedEmailCount);

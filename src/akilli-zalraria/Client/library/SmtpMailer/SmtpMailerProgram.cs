@@ -62,6 +62,7 @@ namespace SmtpMailer
 			}
 			catch (Exception ex)
 			{
+				exitCode = 1;
 				Console.WriteLine(ex.Message);
 				Console.ReadKey(true);
 			}
