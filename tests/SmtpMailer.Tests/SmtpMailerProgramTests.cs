@@ -112,12 +112,13 @@ namespace SmtpMailer.Tests
 		{
 			byte[] logo = { 137, 80, 78, 71, 1, 2, 3 };
 			File.WriteAllBytes(Path.Combine(folder, "logo.png"), logo);
-			string page = WriteFile("page.html", "<h1>Merhaba</h1><img src=\"logo.png\"><a href=\"http://site.example/\">site</a><img src=\"logo.png\">");
-			(int code, _) = Run(Mail("-file=" + page));
+			string page = WriteFile("page.html", "<h1 id=\"top\">Merhaba</h1><img src=\"logo.png\"><a href=\"http://site.example/\">site</a><img src=\"logo.png\"><a href=\"mailto:kerem@mail.example\">yaz</a><a href=\"#top\">yukari</a><a href=\"yok.html\">yok</a>");
+			(int code, string output) = Run(Mail("-file=" + page));
 			Assert.Equal(0, code);
+			Assert.DoesNotContain("hata", output);
 			MimeMessage message = Received();
-			Assert.Equal("Merhabasite", message.TextBody);
-			Assert.Equal("<h1>Merhaba</h1><img src=\"cid:cid:linkedResource0\"><a href=\"http://site.example/\">site</a><img src=\"cid:cid:linkedResource0\">", message.HtmlBody);
+			Assert.Equal("Merhabasiteyazyukariyok", message.TextBody);
+			Assert.Equal("<h1 id=\"top\">Merhaba</h1><img src=\"cid:cid:linkedResource0\"><a href=\"http://site.example/\">site</a><img src=\"cid:cid:linkedResource0\"><a href=\"mailto:kerem@mail.example\">yaz</a><a href=\"#top\">yukari</a><a href=\"yok.html\">yok</a>", message.HtmlBody);
 			MimePart resource = Assert.Single(message.BodyParts.OfType<MimePart>(), part => part.ContentId != null);
 			Assert.Equal("cid:linkedResource0", resource.ContentId);
 			MemoryStream content = new MemoryStream();

@@ -229,7 +229,7 @@ namespace SmtpMailer
 					if (attributeMatch != null)
 					{
 						Match urlMatch = Regex.Match(attributeMatch.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase))
+						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase) && (System.IO.File.Exists(urlMatch.Groups["url"].Value) || System.IO.File.Exists(Path.Combine(baseDirectory, urlMatch.Groups["url"].Value)) || urlMatch.Groups["url"].Value.Trim().StartsWith("file://", StringComparison.OrdinalIgnoreCase)))
 						{
 							string url = urlMatch.Groups["url"].Value;
 							string contentId = "cid:linkedResource" + resourceIndex.ToString();
