@@ -225,11 +225,11 @@ namespace SmtpMailer
 				MatchCollection matchCollection = Regex.Matches(html, "((href|src|background)=\".*?\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 				for (int i = 0; i < matchCollection.Count; i++)
 				{
-					object attributeMatch = matchCollection[i];
+					Match attributeMatch = matchCollection[i];
 					if (attributeMatch != null)
 					{
 						Match urlMatch = Regex.Match(attributeMatch.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase) && (System.IO.File.Exists(urlMatch.Groups["url"].Value) || System.IO.File.Exists(Path.Combine(baseDirectory, urlMatch.Groups["url"].Value)) || urlMatch.Groups["url"].Value.Trim().StartsWith("file://", StringComparison.OrdinalIgnoreCase)))
+						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase) && (File.Exists(urlMatch.Groups["url"].Value) || File.Exists(Path.Combine(baseDirectory, urlMatch.Groups["url"].Value)) || urlMatch.Groups["url"].Value.Trim().StartsWith("file://", StringComparison.OrdinalIgnoreCase)))
 						{
 							string url = urlMatch.Groups["url"].Value;
 							string contentId = "cid:linkedResource" + resourceIndex.ToString();
@@ -248,29 +248,28 @@ namespace SmtpMailer
 				}
 				result = AlternateView.CreateAlternateViewFromString(linkedHtml, Encoding.UTF8, "text/html");
 				List<string> addedUrls = new List<string>();
-				MatchCollection matchCollection2 = Regex.Matches(html, "((href|src|background)=\".*?\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-				for (int j = 0; j < matchCollection2.Count; j++)
+				for (int i = 0; i < matchCollection.Count; i++)
 				{
-					object attributeMatch2 = matchCollection2[j];
-					if (attributeMatch2 != null)
+					Match attributeMatch = matchCollection[i];
+					if (attributeMatch != null)
 					{
-						Match urlMatch2 = Regex.Match(attributeMatch2.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-						if (urlMatch2 != null && urlMatch2.Success && urlMatch2.Groups.Count > 0 && urlMatch2.Groups["url"] != null && !Regex.IsMatch(urlMatch2.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase))
+						Match urlMatch = Regex.Match(attributeMatch.ToString(), "(?<=(?:(href|src|background)=\"))(?<url>.*?)(?=\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+						if (urlMatch != null && urlMatch.Success && urlMatch.Groups.Count > 0 && urlMatch.Groups["url"] != null && !Regex.IsMatch(urlMatch.Groups["url"].Value, "^(http://|https://|ftp://).*?", RegexOptions.IgnoreCase))
 						{
-							string text = urlMatch2.Groups["url"].Value;
-							if (contentIds.ContainsKey(text) && !addedUrls.Contains(text))
+							string url = urlMatch.Groups["url"].Value;
+							if (contentIds.ContainsKey(url) && !addedUrls.Contains(url))
 							{
-								addedUrls.Add(text);
+								addedUrls.Add(url);
 								try
 								{
 									LinkedResource linkedResource = null;
-									if (System.IO.File.Exists(text))
-										linkedResource = new LinkedResource(text);
-									else if (System.IO.File.Exists(Path.Combine(baseDirectory, text)))
-										linkedResource = new LinkedResource(Path.Combine(baseDirectory, text));
-									else if (text.Trim().StartsWith("file://", StringComparison.OrdinalIgnoreCase))
-										linkedResource = new LinkedResource(new Uri(text).LocalPath);
-									linkedResource.ContentId = contentIds[text].ToString();
+									if (File.Exists(url))
+										linkedResource = new LinkedResource(url);
+									else if (File.Exists(Path.Combine(baseDirectory, url)))
+										linkedResource = new LinkedResource(Path.Combine(baseDirectory, url));
+									else if (url.Trim().StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+										linkedResource = new LinkedResource(new Uri(url).LocalPath);
+									linkedResource.ContentId = contentIds[url].ToString();
 									linkedResource.TransferEncoding = TransferEncoding.Base64;
 									linkedResource.ContentType.Name = linkedResource.ContentId;
 									linkedResource.ContentLink = new Uri("cid:" + linkedResource.ContentId);
@@ -278,7 +277,7 @@ namespace SmtpMailer
 								}
 								catch (Exception ex)
 								{
-									Console.WriteLine("Link URL '{0}' gövdeye katılırken hata oluştu: {1}", text, ex.Message);
+									Console.WriteLine("Link URL '{0}' gövdeye katılırken hata oluştu: {1}", url, ex.Message);
 								}
 							}
 						}
