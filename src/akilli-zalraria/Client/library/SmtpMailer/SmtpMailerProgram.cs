@@ -74,9 +74,8 @@ namespace SmtpMailer
 		}
 		private static bool ValidateArguments(StringDictionary arguments)
 		{
-			bool isValid = false;
+			bool isValid = true;
 			Console.ForegroundColor = ConsoleColor.Red;
-			isValid = true;
 			if (arguments.ContainsKey("body") && arguments.ContainsKey("file"))
 			{
 				Console.WriteLine(string.Format("Mail gövdesi için {0} veya {1} anahtarlarından yalnızca biri geçerli olabilir.", "body", "file"));
@@ -100,11 +99,7 @@ namespace SmtpMailer
 			if (arguments.ContainsKey("attachment"))
 			{
 				string attachments = arguments["attachment"];
-				char[] separators = new char[]
-				{
-				';'
-				};
-				foreach (string attachmentPath in attachments.Split(separators))
+				foreach (string attachmentPath in attachments.Split(Separator))
 				{
 					if (!File.Exists(attachmentPath))
 					{
@@ -157,11 +152,7 @@ namespace SmtpMailer
 					if (arguments.ContainsKey("attachment"))
 					{
 						string attachments = arguments["attachment"];
-						char[] separators = new char[]
-						{
-						';'
-						};
-						string[] attachmentPaths = attachments.Split(separators);
+						string[] attachmentPaths = attachments.Split(Separator);
 						for (int i = 0; i < attachmentPaths.Length; i++)
 						{
 							string attachmentPath = attachmentPaths[i];
@@ -305,7 +296,7 @@ namespace SmtpMailer
 			if (arguments.ContainsKey("priority"))
 				Console.WriteLine("Öncelik: " + Enum.Parse(typeof(MailPriority), arguments["priority"], true).ToString());
 			if (arguments.ContainsKey("file"))
-				Console.WriteLine("Dosyadan alınan İçerik: " + arguments["file"] + string.Format("{0}", File.ReadAllText(arguments["file"])));
+				Console.WriteLine("Dosyadan alınan İçerik: " + arguments["file"] + File.ReadAllText(arguments["file"]));
 			if (arguments.ContainsKey("domain"))
 				Console.WriteLine("Domain: " + arguments["domain"]);
 			if (arguments.ContainsKey("username"))
@@ -337,9 +328,8 @@ namespace SmtpMailer
 				keyChar = keyInfo.KeyChar;
 				if (keyChar.ToString().ToUpperInvariant() == "E")
 					return true;
-				keyChar = keyInfo.KeyChar;
 			}
-			while (!(keyChar.ToString().ToUpperInvariant() == "H"));
+			while (keyChar.ToString().ToUpperInvariant() != "H");
 			return false;
 		}
 		private static void PrintUsage()
